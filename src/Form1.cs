@@ -209,17 +209,17 @@ namespace typhoonUI
 			// Selecting on any button press makes the double-click and menu handlers act on the
 			// node under the pointer, not a stale selection.
 			_treeView1.SelectedNode = _treeView1.GetNodeAt(e.X, e.Y);
+			_treeView1.ContextMenu = null;
 
 			if (e.Button.Equals(MouseButtons.Right) && _treeView1.SelectedNode != null)
 			{
 				string text = _treeView1.SelectedNode.Text;
-				// Board nodes are recognised by label prefix, so any element whose name starts
-				// with "board" (for example "boards") also matches.
-				if (text.StartsWith(BOARD_TAG_NAME))
+				// Board nodes are recognised by the tag name and separator, so only a board
+				// element with a first attribute matches.
+				if (text.StartsWith(BOARD_TAG_NAME + TAG_VALUE_SEPARATOR))
 				{
 					// The menu is attached only on a right-click over a board node and removed
-					// again after a click, so other nodes get no menu. If the menu is dismissed
-					// without a click it stays attached.
+					// on the next mouse-down or after a click, so other nodes get no menu.
 					_treeView1.ContextMenu = _contextMenu;
 				}
 			}
@@ -232,7 +232,7 @@ namespace typhoonUI
 			if (_treeView1.SelectedNode != null)
 			{
 				string text = _treeView1.SelectedNode.Text;
-				if (text.StartsWith(BOARD_TAG_NAME))
+				if (text.StartsWith(BOARD_TAG_NAME + TAG_VALUE_SEPARATOR))
 				{
 					ViewBoard(text);
 				}
@@ -288,7 +288,7 @@ namespace typhoonUI
 			if (_treeView1.SelectedNode == null)
 				return;
 			string text = _treeView1.SelectedNode.Text;
-			if (text.StartsWith(BOARD_TAG_NAME))
+			if (text.StartsWith(BOARD_TAG_NAME + TAG_VALUE_SEPARATOR))
 			{
 				ViewBoard(text);
 			}
@@ -296,9 +296,8 @@ namespace typhoonUI
 
 		private void ViewBoard(string text)
 		{
-			// Drops the tag name and one separator, so "board X" yields "X". Only nodes whose
-			// first attribute was present reach here; a bare "board" text is shorter than six
-			// characters and Substring would throw.
+			// Drops the tag name and one separator, so "board X" yields "X". Callers pass only
+			// labels that start with both.
 			string position = text.Substring(BOARD_TAG_NAME.Length+TAG_VALUE_SEPARATOR.Length);
 
 			// write text to file
