@@ -186,9 +186,8 @@ namespace typhoonUI
 			//so that the function can call itself
 			if( element.HasChildNodes ) 
 			{
-				// Casting every child to XmlElement means a text, comment or CDATA child throws
-				// InvalidCastException, which Display catches and reports as an error.
-				foreach( XmlElement e in element.ChildNodes ) 
+				// Only element children are shown; text, comment and CDATA children are skipped.
+				foreach( XmlElement e in element.SelectNodes("*") ) 
 				{
 					string name = e.Name;
 					// Only the first attribute is shown; any others are dropped from the label.
@@ -277,8 +276,9 @@ namespace typhoonUI
 						_process.Kill();
 					}
 				}
-				// Cleared even after a kill so Dispose and later views never touch an exited
-				// process.
+				// Released and cleared even after a kill so Dispose and later views never touch an
+				// exited process.
+				_process.Dispose();
 				_process = null;
 			}
 		}

@@ -126,6 +126,13 @@ namespace typhoonUI.Tests
 					Call(form, "Display", WriteFile("<tree><move></tree>"));
 				Assert.Equal(new[] { "Error" }, captions);
 				Assert.Same(root, Tree(form).Nodes.Cast<TreeNode>().Single());
+
+				using (CloseDialogs(captions))
+					Call(form, "Display", WriteFile("<tree><!-- c --><move san=\"e4\">text<![CDATA[x]]><board/></move></tree>"));
+				Assert.Equal(new[] { "Error" }, captions);
+				root = Tree(form).Nodes.Cast<TreeNode>().Single();
+				Assert.Equal("move e4", root.Nodes.Cast<TreeNode>().Single().Text);
+				Assert.Equal("board", root.Nodes[0].Nodes.Cast<TreeNode>().Single().Text);
 			}
 		}
 
@@ -134,7 +141,7 @@ namespace typhoonUI.Tests
 		{
 			using (Form1 form = OpenTree("/usr/games/xboard"))
 			{
-				Process first = DoubleClick(form, "board 8/8/8/8/4P3/8/8/K6k b - - 0 1");
+				Process first = Process.GetProcessById(DoubleClick(form, "board 8/8/8/8/4P3/8/8/K6k b - - 0 1").Id);
 				AssertViewerShows(first, "8/8/8/8/4P3/8/8/K6k b - - 0 1");
 
 				RightClick(form, "board 8/8/8/4p3/4P3/8/8/K6k w - - 0 2");
@@ -150,7 +157,7 @@ namespace typhoonUI.Tests
 		public void ClosingTheWindowEndsTheViewer()
 		{
 			Form1 form = OpenTree("/usr/games/xboard");
-			Process viewer = DoubleClick(form, "board 8/8/8/8/4P3/8/8/K6k b - - 0 1");
+			Process viewer = Process.GetProcessById(DoubleClick(form, "board 8/8/8/8/4P3/8/8/K6k b - - 0 1").Id);
 			Assert.False(viewer.WaitForExit(1000));
 			form.Close();
 			Assert.True(viewer.WaitForExit(5000));
